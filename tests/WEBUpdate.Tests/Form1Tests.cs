@@ -1,0 +1,115 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace WEBUpdate.Tests
+{
+    // 通过 Form1 测试各项工作：本地 Update.xml 放在 Application.StartupPath（测试主机的目录，用后删除），
+    // 服务端文件由测试自己在 127.0.0.1:80 上提供。
+    public class Form1Tests : IDisposable
+    {
+        readonly string appDir = Application.StartupPath;
+        readonly string work = Path.Combine(Path.GetTempPath(), "webupdate-" + Guid.NewGuid().ToString("N"));
+        HttpListener server;
+        Form1 form;
+
+        public Form1Tests()
+        {
+            Directory.CreateDirectory(Path.Combine(work, "server", "sub"));
+            Environment.SetEnvironmentVariable("Temp", work);
+            File.WriteAllText(Path.Combine(work, "server", "Update.xml"),
+                Xml("2.0", "<File Name='a.txt' Ver='1.1'/><File Name='same.txt' Ver='1.0'/><File Name='sub\\b.txt' Ver='1.0'/>", "http://127.0.0.1/"));
+            File.WriteAllText(Path.Combine(work, "server", "a.txt"), "new a");
+            File.WriteAllText(Path.Combine(work, "server", "sub", "b.txt"), "new b");
+        }
+
+        public void Dispose()
+        {
+            if (form != null) form.Dispose();
+            if (server != null) server.Close();
+            // checkNetwork 不关闭它的响应，每个进程只检测一次时无碍；测试在同一进程中，故在此关闭遗留的连接
+            ServicePointManager.FindServicePoint(new Uri("http://127.0.0.1/")).CloseConnectionGroup("");
+            foreach (string name in new[] { "Update.xml", "a.txt", "MainApp.exe", Path.Combine("sub", "b.txt") })
+                File.Delete(Path.Combine(appDir, name));
+            if (Directory.Exists(Path.Combine(appDir, "sub"))) Directory.Delete(Path.Combine(appDir, "sub"));
+            Directory.Delete(work, true);
+        }
+
+        static string Xml(string version, string files, string url)
+        {
+            return "<AutoUpdater><Url>" + url + "</Url><Version>" + version + "</Version>"
+                + "<Application applicationId='t'><EntryPoint>MainApp.exe</EntryPoint></Application>"
+                + "<Files>" + files + "</Files></AutoUpdater>";
+        }
+
+        void Serve()
+        {
+            server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:80/");
+            server.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext context;
+                    try { context = server.GetContext(); } catch (Exception) { return; }
+                    string file = Path.Combine(work, "server", context.Request.Url.AbsolutePath.TrimStart('/'));
+                    if (File.Exists(file))
+                    {
+                        byte[] bytes = File.ReadAllBytes(file);
+                        context.Response.ContentLength64 = bytes.Length;
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    }
+                    else
+                        context.Response.StatusCode = 404;
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        // 写本地 Update.xml，打开窗口（Load 执行检测）
+        void Open(string version = "1.0", string url = "http://127.0.0.1/")
+        {
+            File.WriteAllText(Path.Combine(appDir, "Update.xml"), Xml(version, "<File Name='a.txt' Ver='1.0'/><File Name='same.txt' Ver='1.0'/>", url));
+            form = new Form1();
+            form.Show();
+        }
+
+        T Get<T>(string name)
+        {
+            return (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        static void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 1000 && !done(); i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            Assert.True(done());
+        }
+
+        void Download()
+        {
+            Assert.NotEqual(0, Get<ListView>("lvUpdateList").Items.Count); // 没有可用的更新时会弹出模态框
+            Get<Button>("btnOK").PerformClick();
+            WaitFor(() => Get<Button>("btnOK").Text == "完成" && Get<Button>("btnOK").Enabled);
+        }
+
+        [Fact]
+        public void Job1_StartWithoutConnection_SaysSo()
+        {
+            Open();
+            Assert.Equal("网络链接出错，请检查网络链接！", Get<Label>("label2").Text);
+            Assert.Equal("重新检测", Get<Button>("btnOK").Text);
+        }
+    }
+}
