@@ -387,8 +387,8 @@ namespace WEBUpdate
             try
             {
                 string root = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder);
-                if (!root.EndsWith("\\"))
-                    root += "\\";
+                if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    root += Path.DirectorySeparatorChar;
                 string full = Path.GetFullPath(filePath);
                 return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
             }
