@@ -26,7 +26,7 @@ namespace WEBUpdate
              
             try
             {
-            String host="baidu.com";//任意一个能访问的网站
+            String host=Dravetor.Properties.Settings.Default.ConnectionHost;//任意一个能访问的网站
             int port=80;//http通讯端口80
 
             IPHostEntry hostInfo = Dns.GetHostEntry(host);

@@ -24,6 +24,8 @@ namespace WEBUpdate.Tests
         {
             Directory.CreateDirectory(Path.Combine(work, "server", "sub"));
             Environment.SetEnvironmentVariable("Temp", work);
+            // Mono 在测试主机下读的是主机自己的 .config，故在此设定 App.config 中的连接检测主机
+            Dravetor.Properties.Settings.Default["ConnectionHost"] = "127.0.0.1";
             File.WriteAllText(Path.Combine(work, "server", "Update.xml"),
                 Xml("2.0", "<File Name='a.txt' Ver='1.1'/><File Name='same.txt' Ver='1.0'/><File Name='sub\\b.txt' Ver='1.0'/>", "http://127.0.0.1/"));
             File.WriteAllText(Path.Combine(work, "server", "a.txt"), "new a");
@@ -105,11 +107,46 @@ namespace WEBUpdate.Tests
         }
 
         [Fact]
-        public void Job1_StartWithoutConnection_SaysSo()
+        public void Job1_StartWithoutConnection_SaysSoAndRechecks()
         {
             Open();
             Assert.Equal("网络链接出错，请检查网络链接！", Get<Label>("label2").Text);
             Assert.Equal("重新检测", Get<Button>("btnOK").Text);
+
+            Serve();
+            Get<Button>("btnOK").PerformClick();
+            Assert.Equal("下一步", Get<Button>("btnOK").Text);
+        }
+
+        [Fact]
+        public void Job2_ListsNewAndNewerFiles()
+        {
+            Serve();
+            Open();
+            var items = Get<ListView>("lvUpdateList").Items.Cast<ListViewItem>()
+                .Select(item => item.SubItems[0].Text + " " + item.SubItems[1].Text);
+            Assert.Equal(new[] { "a.txt 1.1", "sub\\b.txt 1.0" }, items);
+            Assert.Equal("下一步", Get<Button>("btnOK").Text);
+        }
+
+        [Fact]
+        public void Check_InvalidServerUrl()
+        {
+            Serve();
+            Open(url: "http://127.0.0.1/none/");
+            Assert.Equal("无效服务器地址！", Get<Label>("label2").Text);
+            Assert.Equal("重新检测", Get<Button>("btnOK").Text);
+        }
+
+        [Fact]
+        public void Job5_SameVersionSaysLatestAndCancelCloses()
+        {
+            Serve();
+            Open(version: "2.0");
+            Assert.Equal("当前软件为最新版本，无需更新！", Get<Label>("label2").Text);
+            Assert.Equal("取消", Get<Button>("btnOK").Text);
+            Get<Button>("btnOK").PerformClick();
+            Assert.True(form.IsDisposed);
         }
     }
 }

@@ -11,5 +11,14 @@ namespace Dravetor.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("baidu.com")]
+        public string ConnectionHost {
+            get {
+                return ((string)(this["ConnectionHost"]));
+            }
+        }
     }
 }
