@@ -139,6 +139,30 @@ namespace WEBUpdate.Tests
         }
 
         [Fact]
+        public void Job3_DownloadsListedFilesIntoExeFolder()
+        {
+            Serve();
+            Open();
+            Download();
+            Assert.Equal("new a", File.ReadAllText(Path.Combine(appDir, "a.txt")));
+            Assert.Equal("new b", File.ReadAllText(Path.Combine(appDir, "sub", "b.txt")));
+        }
+
+        [Fact]
+        public void Job4_FinishStartsEntryPoint()
+        {
+            string started = Path.Combine(work, "started");
+            File.WriteAllText(Path.Combine(appDir, "MainApp.exe"), "#!/bin/sh\npwd > '" + started + "'\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(appDir, "MainApp.exe") + "\"").WaitForExit();
+            Serve();
+            Open();
+            Download();
+            Get<Button>("btnOK").PerformClick();
+            WaitFor(() => File.Exists(started) && File.ReadAllText(started).Length > 0);
+            Assert.True(form.IsDisposed);
+        }
+
+        [Fact]
         public void Job5_SameVersionSaysLatestAndCancelCloses()
         {
             Serve();
@@ -147,6 +171,25 @@ namespace WEBUpdate.Tests
             Assert.Equal("取消", Get<Button>("btnOK").Text);
             Get<Button>("btnOK").PerformClick();
             Assert.True(form.IsDisposed);
+        }
+
+        [Fact]
+        public void Job6_DownListFilesIntoExeFolder()
+        {
+            Serve();
+            new DownFiles().downListFiles("http://127.0.0.1/", new Hashtable { { 0, new[] { "a.txt", "1.1" } } });
+            Assert.Equal("new a", File.ReadAllText(Path.Combine(appDir, "a.txt")));
+        }
+
+        [Fact]
+        public void DownFile_RefusesNameOutsideFolder()
+        {
+            Serve();
+            string folder = Path.Combine(work, "inner") + "\\";
+            new DownFiles().downFile("http://127.0.0.1/a.txt", "..\\a.txt", folder);
+            Assert.False(File.Exists(Path.Combine(work, "a.txt")));
+            new DownFiles().downFile("http://127.0.0.1/a.txt", "a.txt", folder);
+            Assert.True(File.Exists(Path.Combine(work, "inner", "a.txt")));
         }
     }
 }
