@@ -101,7 +101,7 @@ namespace WEBUpdate.Tests
 
         void Download()
         {
-            Assert.NotEqual(0, Get<ListView>("lvUpdateList").Items.Count); // 没有可用的更新时会弹出模态框
+            Assert.NotEmpty(Get<ListView>("lvUpdateList").Items); // 没有可用的更新时会弹出模态框
             Get<Button>("btnOK").PerformClick();
             WaitFor(() => Get<Button>("btnOK").Text == "完成" && Get<Button>("btnOK").Enabled);
         }
