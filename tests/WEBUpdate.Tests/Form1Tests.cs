@@ -103,7 +103,8 @@ namespace WEBUpdate.Tests
         {
             Assert.NotEmpty(Get<ListView>("lvUpdateList").Items); // 没有可用的更新时会弹出模态框
             Get<Button>("btnOK").PerformClick();
-            WaitFor(() => Get<Button>("btnOK").Text == "完成" && Get<Button>("btnOK").Enabled);
+            // 每个文件下完按钮都会变为可用的“完成”：等最后一个文件写出后再看按钮
+            WaitFor(() => File.Exists(Path.Combine(appDir, "sub", "b.txt")) && Get<Button>("btnOK").Text == "完成" && Get<Button>("btnOK").Enabled);
         }
 
         [Fact]
