@@ -50,7 +50,7 @@ namespace WEBUpdate
                     updateFileList.Add(canUpdateNum, htItemFiles);
                     canUpdateNum++;
                 }
-                else if (index > -1 && serFileVer.CompareTo(arrClientList[index + 1].ToString()) > 0)
+                else if (index > -1 && CompareVer(serFileVer, arrClientList[index + 1].ToString()) > 0)
                 {
                     htItemFiles[0] = serFileName;
                     htItemFiles[1] = serFileVer;
@@ -103,7 +103,7 @@ namespace WEBUpdate
                     updateFileList.Add(canUpdateNum, htItemFiles);
                     canUpdateNum++;
                 }
-                else if (index > -1 && serFileVer.CompareTo(arrClientList[index + 1].ToString()) > 0)
+                else if (index > -1 && CompareVer(serFileVer, arrClientList[index + 1].ToString()) > 0)
                 {
                     htItemFiles[0] = serFileName;
                     htItemFiles[1] = serFileVer;
@@ -115,6 +115,15 @@ namespace WEBUpdate
                     continue;
             }
             return canUpdateNum;
+        }
+
+        ///<summary>比较版本号：都能解析为版本时按各段数值比较，否则按字符串比较</summary>
+        static int CompareVer(string serFileVer, string clientFileVer)
+        {
+            Version serVer, clientVer;
+            if (Version.TryParse(serFileVer, out serVer) && Version.TryParse(clientFileVer, out clientVer))
+                return serVer.CompareTo(clientVer);
+            return serFileVer.CompareTo(clientFileVer);
         }
     }
 }
