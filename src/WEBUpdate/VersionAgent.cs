@@ -30,9 +30,9 @@ namespace WEBUpdate
             int port=80;//http通讯端口80
 
             IPHostEntry hostInfo = Dns.GetHostEntry(host);
-            Socket testConn = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
-
-            IPEndPoint EPhost = new IPEndPoint(hostInfo.AddressList[0],port);
+            using (Socket testConn = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp))
+            {
+                IPEndPoint EPhost = new IPEndPoint(hostInfo.AddressList[0],port);
                 testConn.Connect(EPhost);
 
                 if (testConn.Connected)
@@ -43,6 +43,7 @@ namespace WEBUpdate
                 {
                     return false;
                 }
+            }
             }
             catch (Exception)
             {
@@ -56,7 +57,7 @@ namespace WEBUpdate
             {
                 HttpWebRequest checkRequest = (HttpWebRequest)WebRequest.Create(updateUrl);
                 checkRequest.Proxy = System.Net.WebProxy.GetDefaultProxy();
-                checkRequest.GetResponse();
+                checkRequest.GetResponse().Close();
             }
             catch (Exception)
             {

@@ -36,8 +36,6 @@ namespace WEBUpdate.Tests
         {
             if (form != null) form.Dispose();
             if (server != null) server.Close();
-            // checkNetwork 不关闭它的响应，每个进程只检测一次时无碍；测试在同一进程中，故在此关闭遗留的连接
-            ServicePointManager.FindServicePoint(new Uri("http://127.0.0.1/")).CloseConnectionGroup("");
             foreach (string name in new[] { "Update.xml", "a.txt", "MainApp.exe", Path.Combine("sub", "b.txt") })
                 File.Delete(Path.Combine(appDir, name));
             if (Directory.Exists(Path.Combine(appDir, "sub"))) Directory.Delete(Path.Combine(appDir, "sub"));
@@ -131,12 +129,14 @@ namespace WEBUpdate.Tests
         }
 
         [Fact]
-        public void Check_InvalidServerUrl()
+        public void Check_InvalidServerUrl_AndRepeatedChecks()
         {
             Serve();
             Open(url: "http://127.0.0.1/none/");
             Assert.Equal("无效服务器地址！", Get<Label>("label2").Text);
             Assert.Equal("重新检测", Get<Button>("btnOK").Text);
+            for (int k = 0; k < 3; k++) // 每次检测都释放连接，反复检测不会耗尽连接
+                Assert.True(new VersionAgent().checkNetwork("http://127.0.0.1/Update.xml"));
         }
 
         [Fact]
