@@ -18,7 +18,7 @@ namespace WEBUpdate
             WebResponse webRes = webReq.GetResponse();
             // 获得文件长度
             long totalBytes = webRes.ContentLength;
-            byte[] mbyte=new byte[totalBytes];
+            byte[] mbyte=new byte[Math.Max(totalBytes, 0)];
             try
             {
                 // 从WebResponse获取响应流
@@ -32,6 +32,7 @@ namespace WEBUpdate
                         break;
                     hasRead += ct;
                 }
+                mbyte = ReadRest(srm, mbyte, hasRead, totalBytes);
 
                 tempPath += fileName;
                 Console.WriteLine(tempPath);
@@ -61,6 +62,20 @@ namespace WEBUpdate
                 serFileUrl = updateUrl + ((string[])htFiles[iFile])[0];
                 downFile(serFileUrl, tempFile, Application.StartupPath + "\\");
             }
+        }
+
+        /// <summary> 读取循环之后：服务器未给出文件长度（如分块传输）时一次读完；连接提前断开、文件不完整时抛出 WebException，不写入 </summary>
+        internal static byte[] ReadRest(Stream srm, byte[] mbyte, int hasRead, long totalBytes)
+        {
+            if (totalBytes < 0)
+            {
+                MemoryStream ms = new MemoryStream();
+                srm.CopyTo(ms);
+                return ms.ToArray();
+            }
+            if (hasRead < totalBytes)
+                throw new WebException("连接提前断开，文件不完整");
+            return mbyte;
         }
 
         private static bool IsInsideFolder(string baseFolder, string filePath)

@@ -321,23 +321,23 @@ namespace WEBUpdate
                     continue;
                 }
 
-                WebRequest webReq = WebRequest.Create(serFileUrl);
-
-                WebResponse webRes = webReq.GetResponse();
-                totalBytes = webRes.ContentLength;
-
-                lbState.Text = "正在下载更新文件,请稍后...";
-                btnOK.Enabled = false;
-
-                progressBar.Value = 0;
-                progressBar.Maximum = (int)totalBytes;
-
                 try
                 {
+                    WebRequest webReq = WebRequest.Create(serFileUrl);
+
+                    WebResponse webRes = webReq.GetResponse();
+                    totalBytes = webRes.ContentLength;
+
+                    lbState.Text = "正在下载更新文件,请稍后...";
+                    btnOK.Enabled = false;
+
+                    progressBar.Value = 0;
+                    progressBar.Maximum = (int)Math.Max(totalBytes, 0);
+
                     // 从WebResponse获取响应流
                     Stream srm = webRes.GetResponseStream();
                     StreamReader stread = new StreamReader(srm);
-                    byte[] mbyte = new byte[totalBytes];
+                    byte[] mbyte = new byte[Math.Max(totalBytes, 0)];
 
                     int start = mbyte.Length;
                     int hasRead = 0;
@@ -362,6 +362,7 @@ namespace WEBUpdate
 
                         lvUpdateList.Items[i].SubItems[2].Text = prog.ToString() + "%";
                     }
+                    mbyte = DownFiles.ReadRest(srm, mbyte, hasRead, totalBytes);
 
                     string tempPathFile = tempPath + tempFile;
                     CreateDirtory(tempPathFile);
@@ -377,6 +378,7 @@ namespace WEBUpdate
                 catch (WebException ex)
                 {
                     MessageBox.Show("更新文件下载失败！" + ex.Message.ToString(), "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    btnOK.Enabled = true;
                 }
             }
            

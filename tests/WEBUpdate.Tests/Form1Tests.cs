@@ -18,6 +18,8 @@ namespace WEBUpdate.Tests
         readonly string appDir = Application.StartupPath;
         readonly string work = Path.Combine(Path.GetTempPath(), "webupdate-" + Guid.NewGuid().ToString("N"));
         HttpListener server;
+        bool chunked;        // 服务器不给出长度，分块传输
+        string cut;          // 此路径的文件少发一个字节即断开连接
         Form1 form;
 
         public Form1Tests()
@@ -64,8 +66,13 @@ namespace WEBUpdate.Tests
                     if (File.Exists(file))
                     {
                         byte[] bytes = File.ReadAllBytes(file);
-                        context.Response.ContentLength64 = bytes.Length;
+                        bool cutHere = context.Request.Url.AbsolutePath == cut;
+                        if (chunked)
+                            context.Response.SendChunked = true;
+                        else
+                            context.Response.ContentLength64 = bytes.Length + (cutHere ? 1 : 0);
                         context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        if (cutHere) { context.Response.Abort(); continue; }
                     }
                     else
                         context.Response.StatusCode = 404;
@@ -139,14 +146,35 @@ namespace WEBUpdate.Tests
                 Assert.True(new VersionAgent().checkNetwork("http://127.0.0.1/Update.xml"));
         }
 
-        [Fact]
-        public void Job3_DownloadsListedFilesIntoExeFolder()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Job3_DownloadsListedFilesIntoExeFolder(bool chunked)
         {
+            this.chunked = chunked;
             Serve();
             Open();
             Download();
             Assert.Equal("new a", File.ReadAllText(Path.Combine(appDir, "a.txt")));
             Assert.Equal("new b", File.ReadAllText(Path.Combine(appDir, "sub", "b.txt")));
+        }
+
+        [Fact]
+        public void Job3_FailedFilesAreReportedNotWritten_AndButtonComesBack()
+        {
+            cut = "/a.txt";
+            File.Delete(Path.Combine(work, "server", "sub", "b.txt"));
+            Serve();
+            Open();
+            Get<Button>("btnOK").PerformClick();
+            Form box = null, last = null;
+            for (int k = 0; k < 2; k++, last = box) // 两个文件各报一次“错误”，逐个关闭
+            {
+                WaitFor(() => { lock (Application.OpenForms) box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "错误" && f != last); return box != null; });
+                box.Invoke(new Action(box.Close));
+            }
+            WaitFor(() => Get<Button>("btnOK").Enabled);
+            Assert.False(File.Exists(Path.Combine(appDir, "a.txt")));
         }
 
         [Fact]
@@ -183,12 +211,16 @@ namespace WEBUpdate.Tests
         }
 
         [Fact]
-        public void DownFile_RefusesNameOutsideFolder()
+        public void DownFile_RefusesNameOutsideFolderAndCutFile()
         {
             Serve();
             string folder = Path.Combine(work, "inner") + "\\";
             new DownFiles().downFile("http://127.0.0.1/a.txt", "..\\a.txt", folder);
             Assert.False(File.Exists(Path.Combine(work, "a.txt")));
+            cut = "/a.txt";
+            new DownFiles().downFile("http://127.0.0.1/a.txt", "a.txt", folder);
+            Assert.False(File.Exists(Path.Combine(work, "inner", "a.txt")));
+            cut = null;
             new DownFiles().downFile("http://127.0.0.1/a.txt", "a.txt", folder);
             Assert.True(File.Exists(Path.Combine(work, "inner", "a.txt")));
         }
