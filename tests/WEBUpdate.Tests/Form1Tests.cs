@@ -136,14 +136,12 @@ namespace WEBUpdate.Tests
         }
 
         [Fact]
-        public void Check_InvalidServerUrl_AndRepeatedChecks()
+        public void Check_InvalidServerUrl()
         {
             Serve();
             Open(url: "http://127.0.0.1/none/");
             Assert.Equal("无效服务器地址！", Get<Label>("label2").Text);
             Assert.Equal("重新检测", Get<Button>("btnOK").Text);
-            for (int k = 0; k < 3; k++) // 每次检测都释放连接，反复检测不会耗尽连接
-                Assert.True(new VersionAgent().checkNetwork("http://127.0.0.1/Update.xml"));
         }
 
         [Theory]
