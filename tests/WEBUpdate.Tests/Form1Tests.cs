@@ -113,7 +113,7 @@ namespace WEBUpdate.Tests
         }
 
         [Fact]
-        public void Job1_StartWithoutConnection_SaysSoAndRechecks()
+        public void StartWithoutConnection_SaysSoAndRechecks()
         {
             Open();
             Assert.Equal("网络链接出错，请检查网络链接！", Get<Label>("label2").Text);
@@ -125,7 +125,7 @@ namespace WEBUpdate.Tests
         }
 
         [Fact]
-        public void Job2_ListsNewAndNewerFiles()
+        public void ListsNewAndNewerFiles()
         {
             Serve();
             Open();
@@ -147,7 +147,7 @@ namespace WEBUpdate.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void Job3_DownloadsListedFilesIntoExeFolder(bool chunked)
+        public void DownloadsListedFilesIntoExeFolder(bool chunked)
         {
             this.chunked = chunked;
             Serve();
@@ -158,7 +158,7 @@ namespace WEBUpdate.Tests
         }
 
         [Fact]
-        public void Job3_FailedFilesAreReportedNotWritten_AndButtonComesBack()
+        public void FailedFilesAreReportedNotWritten_AndButtonComesBack()
         {
             cut = "/a.txt";
             File.Delete(Path.Combine(work, "server", "sub", "b.txt"));
@@ -176,7 +176,7 @@ namespace WEBUpdate.Tests
         }
 
         [Fact]
-        public void Job4_FinishStartsEntryPoint()
+        public void FinishStartsEntryPoint()
         {
             string started = Path.Combine(work, "started");
             File.WriteAllText(Path.Combine(appDir, "MainApp.exe"), "#!/bin/sh\npwd > '" + started + "'\n");
@@ -190,7 +190,7 @@ namespace WEBUpdate.Tests
         }
 
         [Fact]
-        public void Job5_SameVersionSaysLatestAndCancelCloses()
+        public void SameVersionSaysLatestAndCancelCloses()
         {
             Serve();
             Open(version: "2.0");
@@ -201,7 +201,7 @@ namespace WEBUpdate.Tests
         }
 
         [Fact]
-        public void Job6_DownListFilesIntoExeFolder()
+        public void DownListFilesIntoExeFolder()
         {
             Serve();
             new DownFiles().downListFiles("http://127.0.0.1/", new Hashtable { { 0, new[] { "a.txt", "1.1" } } });
