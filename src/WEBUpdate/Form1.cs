@@ -377,7 +377,7 @@ namespace WEBUpdate
                 }
                 catch (WebException ex)
                 {
-                    MessageBox.Show("更新文件下载失败！" + ex.Message.ToString(), "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("更新文件下载失败！" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     btnOK.Enabled = true;
                 }
             }
@@ -444,7 +444,7 @@ namespace WEBUpdate
                     pa.Kill();
                 }
 
-                if (pa.ProcessName.ToString() + ".exe" == mainAppExe.ToString())
+                if (pa.ProcessName + ".exe" == mainAppExe)
                 {
                     for (int i = 0; i < pa.Threads.Count; i++)
                     {

@@ -32,9 +32,7 @@ namespace WEBUpdate
 
         public XmlNode FindNode(String xPath)
         {
-              XmlNode xmlNodeObj = SelectSingleNode(xPath);
-
-            return xmlNodeObj;
+            return SelectSingleNode(xPath);
         }
 
         /// <summary> 根据节点名称找到节点的值 </summary>
@@ -42,9 +40,7 @@ namespace WEBUpdate
 
         public String GetNodeValue(String xPath)
         {
-            XmlNode xmlNodeObj = SelectSingleNode(xPath);
-
-            return xmlNodeObj.InnerText;
+            return SelectSingleNode(xPath).InnerText;
        }
 
         /// <summary> 返回特定节点的下属集合 </summary>
@@ -53,9 +49,7 @@ namespace WEBUpdate
 
         public XmlNodeList GetNodeList(String xPath)
         {
-            XmlNodeList nodeListObj = SelectSingleNode(xPath).ChildNodes;
-
-            return nodeListObj;
+            return SelectSingleNode(xPath).ChildNodes;
         }
     }
 }
